@@ -15,7 +15,6 @@ namespace Minonex.Services.Urchin.backend.PE
     using Minonex.Lib.WVH;
     using Minonex.Lib.ProcessExec;
     using Minonex.Lib.Backend;
-    using Minonex.Remoting;
     using Minonex.Remoting.Urchin;
 	public class UrchinVirtualServiceComponent : Minonex.WVH.ServiceBackendPlugin.VirtualServiceComponent
 	{
@@ -272,7 +271,7 @@ namespace Minonex.Services.Urchin.backend.PE
             try
             {
                 ActionLog.Info(_("MSGID_WVH_C6C7772"), new string[0]);
-                UrchinError er = mRemoteObject.SetPassword(site.Name, username, newPassword);
+                UrchinError er = mRemoteObject.SetPassword(site.Name, GetUser(), newPassword);
             }
             catch (Exception excp)
             {

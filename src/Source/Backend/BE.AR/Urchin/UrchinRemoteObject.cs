@@ -6,11 +6,9 @@ namespace Minonex.Remoting.Urchin
 
     using System.Runtime.Remoting;
     using System.Runtime.Remoting.Channels;
-    using Minonex.Remoting;
     using System.Data.OleDb;
     using MinonexBackendLib;
     using System.Net.Sockets;
-    using Minonex.BackendLib;
     using Minonex.Lib.Backend;
 
 
