@@ -149,10 +149,10 @@ namespace Minonex.WVH.ServicePlugin
         {
             foreach (FieldInfo field in component.GetType().GetFields(Members))
             {
-                ImportAttribute import = (ImportAttribute)Attribute.GetCustomAttribute(field, typeof(ImportAttribute));
-                if (import != null && exports.ContainsKey(import.Name))
+                string name = ImportName(field);
+                if (name != null && exports.ContainsKey(name))
                 {
-                    field.SetValue(component, exports[import.Name]);
+                    field.SetValue(component, exports[name]);
                 }
             }
         }
@@ -162,8 +162,7 @@ namespace Minonex.WVH.ServicePlugin
         {
             foreach (MethodInfo method in component.GetType().GetMethods(Members))
             {
-                ImportAttribute import = (ImportAttribute)Attribute.GetCustomAttribute(method, typeof(ImportAttribute));
-                if (import != null && import.Name == eventName)
+                if (ImportName(method) == eventName)
                 {
                     try
                     {
@@ -175,6 +174,12 @@ namespace Minonex.WVH.ServicePlugin
                     }
                 }
             }
+        }
+
+        private static string ImportName(MemberInfo member)
+        {
+            ImportAttribute import = (ImportAttribute)Attribute.GetCustomAttribute(member, typeof(ImportAttribute));
+            return import == null ? null : import.Name;
         }
     }
 }
