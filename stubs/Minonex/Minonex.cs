@@ -118,7 +118,6 @@ namespace Minonex.WVH.ServicePlugin
         }
     }
 
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Method)]
     public class ImportAttribute : Attribute
     {
         public string Name;

@@ -17,10 +17,6 @@ namespace Urchin
             foreach (string arg in args)
             {
                 string key = arg.Substring(0, Math.Max(arg.IndexOf('='), 0));
-                if (key == "")
-                {
-                    return Fail("not a directive=value argument: " + arg);
-                }
                 if (key == "action" || key == "table" || key == "name" || key == "parameter")
                 {
                     keys[key] = arg.Substring(key.Length + 1);

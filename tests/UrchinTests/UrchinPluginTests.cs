@@ -79,8 +79,7 @@ namespace UrchinTests
             exports.Remove("IISLogDir");
             Assert.Contains("not exported", Assert.Throws<Exception>(() => Bind().Provision()).Message);
             plugin.Provision();
-            UrchinProvisionException e = Assert.Throws<UrchinProvisionException>(() => plugin.Provision());
-            Assert.Contains("Logfile example.com already exists", e.Message);
+            Assert.Contains("Logfile example.com already exists", Assert.Throws<UrchinProvisionException>(() => plugin.Provision()).Message);
         }
 
         [Fact]
@@ -98,17 +97,19 @@ namespace UrchinTests
         {
             plugin.Provision();
             plugin.Stop();
-            Assert.Null(Urchin("User", "admin@101", "ct_password"));
+            Assert.Throws<Exception>(() => plugin.Stop());
             plugin.Start();
             Assert.Equal("Site Admin", Urchin("User", "admin@101", "ct_fullname"));
+            Assert.Throws<Exception>(() => plugin.Start());
         }
 
         [Fact]
         public void ChangeMainAdminPasswordSetsTheUrchinUsersPassword()
         {
+            Assert.Throws<Exception>(() => plugin.ChangeMainAdminPassword(site.AdminUserName, "x"));
             plugin.Provision();
-            plugin.ChangeMainAdminPassword(site.AdminUserName, "new secret");
-            Assert.Equal("new secret", Urchin("User", "admin@101", "ct_password"));
+            plugin.ChangeMainAdminPassword(site.AdminUserName, "new \"secret\"");
+            Assert.Equal("new \"secret\"", Urchin("User", "admin@101", "ct_password"));
         }
 
         [Fact]

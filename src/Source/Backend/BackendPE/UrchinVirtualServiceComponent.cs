@@ -246,6 +246,8 @@ namespace Minonex.Services.Urchin.backend.PE
             try
             {
                 UrchinError er = mRemoteObject.DeleteUser(Data.SiteName, GetUser());
+                if (er.ErrorCode != 0)
+                    throw new Exception(er.ErrorMessage);
             }
             catch (Exception excp)
             {
@@ -259,6 +261,8 @@ namespace Minonex.Services.Urchin.backend.PE
             try
             {
                 UrchinError er = mRemoteObject.AddUser(Data.SiteName, GetUser(), GetPassword(), site.ContactName);
+                if (er.ErrorCode != 0)
+                    throw new Exception(er.ErrorMessage);
             }
             catch (Exception excp)
             {
@@ -272,6 +276,8 @@ namespace Minonex.Services.Urchin.backend.PE
             {
                 ActionLog.Info(_("MSGID_WVH_C6C7772"), new string[0]);
                 UrchinError er = mRemoteObject.SetPassword(site.Name, GetUser(), newPassword);
+                if (er.ErrorCode != 0)
+                    throw new Exception(er.ErrorMessage);
             }
             catch (Exception excp)
             {

@@ -1,6 +1,7 @@
 namespace Minonex.Remoting.Urchin
 {
     using System;
+    using System.Text.RegularExpressions;
     using Minonex.Lib.ProcessExec;
     using Minonex.Services.Urchin.backend.PE;
 
@@ -90,8 +91,8 @@ namespace Minonex.Remoting.Urchin
             {
                 string output;
                 int code = ProcessRunner.Run(UrchinVirtualServiceComponent.GetUrchinPath() + @"\util\uconf-driver.exe",
-                    String.Format("\"{0}\"", String.Join("\" \"", call)), out output);
-                er = new UrchinError(code, output.Trim());
+                    String.Format("\"{0}\"", String.Join("\" \"", Array.ConvertAll(call, arg => Regex.Replace(arg, @"(\\*)(?=""|\z)", "$1$1").Replace("\"", "\\\"")))), out output);
+                er = new UrchinError { ErrorCode = code, ErrorMessage = output.Trim() };
                 if (code != 0)
                 {
                     break;
@@ -106,12 +107,6 @@ namespace Minonex.Remoting.Urchin
     {
         public int ErrorCode;
         public string ErrorMessage;
-
-        public UrchinError(int errorCode, string errorMessage)
-        {
-            ErrorCode = errorCode;
-            ErrorMessage = errorMessage;
-        }
     }
 
     /// <summary>Urchin could not provision a site on a server.</summary>
