@@ -20,7 +20,7 @@ namespace Minonex.Services.Urchin.backend.PE
 	{
         string server;
         Minonex.WVH.SiteData site;
-        private MinonexBackendLib.MinonexServiceBackend m_eblib_RemoteObject;
+        private MinonexBackendLib.MinonexServiceBackend mBackendLib;
         private UrchinBackendServer mRemoteObject;
         public UrchinSvcConfig config;
 
@@ -30,7 +30,7 @@ namespace Minonex.Services.Urchin.backend.PE
             this.site = site;
             server = Data.ServerName;
             mRemoteObject = new UrchinBackendServer();
-            m_eblib_RemoteObject = new MinonexBackendLib.MinonexServiceBackend();          
+            mBackendLib = new MinonexBackendLib.MinonexServiceBackend();          
         }
 		
         public new static string _(string str)
@@ -58,8 +58,8 @@ namespace Minonex.Services.Urchin.backend.PE
             {
                 return "";
             }
-            Minonex.WVH.UserData password = this.GetMainAdminData.Invoke(site.OUID);            
-			return password.Password;
+            Minonex.WVH.UserData admin = this.GetMainAdminData.Invoke(site.OUID);            
+			return admin.Password;
 		}
 
         /// <summary>
@@ -293,7 +293,7 @@ namespace Minonex.Services.Urchin.backend.PE
                 {
                     string exportpath = String.Format("{0}\\{1}", datafolderpath, site.Name);
                     ActionLog.Info(_("MSGID_WVH_15052E8C"), new string[2] { UrchinReportFilePath, exportpath});
-                    m_eblib_RemoteObject.RecursiveDirectoryCopy
+                    mBackendLib.RecursiveDirectoryCopy
                         (UrchinReportFilePath, 
                         exportpath, null);                    
                 }
@@ -313,7 +313,7 @@ namespace Minonex.Services.Urchin.backend.PE
                 try
                 {
                     ActionLog.Info(_("MSGID_WVH_19281879"), new string[2] { importpath, UrchinReportFilePath});
-                    m_eblib_RemoteObject.RecursiveDirectoryCopy
+                    mBackendLib.RecursiveDirectoryCopy
                         (importpath,
                         UrchinReportFilePath, null);
                 }
@@ -375,8 +375,8 @@ namespace Minonex.Services.Urchin.backend.PE
             RegistryKey rkey = Registry.LocalMachine;
             try
             {
-                RegistryKey returnReadonly = rkey.OpenSubKey(@"Software\Urchin\Urchin4", true);
-                return (string)returnReadonly.GetValue("UrchinPath");
+                RegistryKey urchinKey = rkey.OpenSubKey(@"Software\Urchin\Urchin4", true);
+                return (string)urchinKey.GetValue("UrchinPath");
             }
             catch
             {
