@@ -143,15 +143,15 @@ namespace Minonex.Services.Urchin.backend.PE
             string orgName = Data.SiteName;
             string logDir = null;
             //first check if we have LogType, logdir and IISIndex
-            if (((object)IISLogDir) == null)
+            if (IISLogDir == null)
             {
                 throw new Exception("IIS LogDirectory for " + orgName + " not exported");
             }
-            if (((object)LogType) == null)
+            if (LogType == null)
             {
                 throw new Exception("IIS LogType for " + orgName + " not exported");
             }
-            if (((object)IISIndex) == null)
+            if (IISIndex == null)
             {
                 throw new Exception(String.Format(_("MSGID_URCHIN4_C0A3649"), orgName));
             }
@@ -175,8 +175,7 @@ namespace Minonex.Services.Urchin.backend.PE
                 UrchinError er = mRemoteObject.AddOrganization(orgName, logDir, HomeDirectory.Invoke(), GetUser(), GetPassword(), site.ContactName, LogType.Invoke().ToString());
                 if (er.ErrorCode != 0)
                 {
-                    Exception e = new Exception(er.ErrorMessage);
-                    throw new UrchinProvisionException(orgName, Data.ServerName, e);
+                    throw new UrchinProvisionException(orgName, Data.ServerName, new Exception(er.ErrorMessage));
                 }
             }
             catch (System.Threading.ThreadAbortException t)
